@@ -57,6 +57,78 @@ namespace Pelroria.RP1210.Communication
 	}
 
 	/// <summary>
+	/// The RP1210 return codes that this implementation checks, with the values of <see cref="RP1210ErrorCodes"/>.
+	/// </summary>
+	public static class RP1210Constants
+	{
+		public const short RP1210_NO_ERRORS = (short)RP1210ErrorCodes.NoErrors;
+		public const short RP1210_SUCCESS = (short)RP1210ErrorCodes.NoErrors;
+		public const short ERR_CLIENT_ALREADY_CONNECTED = (short)RP1210ErrorCodes.ClientAlreadyConnected;
+	}
+
+	/// <summary>
+	/// A byte array passed to RP1210_Ioctl: the byte count and a pointer to an unmanaged copy of the
+	/// bytes, which the caller frees with <see cref="Marshal.FreeHGlobal"/>.
+	/// </summary>
+	[StructLayout(LayoutKind.Sequential)]
+	public struct SBYTE_ARRAY
+	{
+		public uint NumOfBytes;
+		public IntPtr BytePtr;
+
+		public SBYTE_ARRAY(System.Collections.Generic.List<byte> bytes)
+		{
+			NumOfBytes = (uint)bytes.Count;
+			BytePtr = Marshal.AllocHGlobal(bytes.Count);
+			Marshal.Copy(bytes.ToArray(), 0, BytePtr, bytes.Count);
+		}
+	}
+
+	/// <summary>
+	/// A list of <see cref="SSTATUS"/> entries passed to RP1210_Ioctl; the caller frees StatusPtr.
+	/// </summary>
+	[StructLayout(LayoutKind.Sequential)]
+	public struct SSTATUS_LIST
+	{
+		public uint NumOfStatus;
+		public IntPtr StatusPtr;
+
+		public SSTATUS_LIST(SSTATUS[] statuses)
+		{
+			NumOfStatus = (uint)statuses.Length;
+			StatusPtr = CopyToUnmanaged(statuses);
+		}
+
+		internal static IntPtr CopyToUnmanaged<T>(T[] items) where T : struct
+		{
+			var size = Marshal.SizeOf<T>();
+			var ptr = Marshal.AllocHGlobal(size * items.Length);
+			for (var i = 0; i < items.Length; i++)
+			{
+				Marshal.StructureToPtr(items[i], ptr + (i * size), false);
+			}
+
+			return ptr;
+		}
+	}
+
+	/// <summary>
+	/// A list of <see cref="SCONFIG"/> entries passed to RP1210_Ioctl; the caller frees ConfigPtr.
+	/// </summary>
+	[StructLayout(LayoutKind.Sequential)]
+	public struct SCONFIG_LIST
+	{
+		public uint NumOfParams;
+		public IntPtr ConfigPtr;
+
+		public SCONFIG_LIST(SCONFIG[] configs)
+		{
+			NumOfParams = (uint)configs.Length;
+			ConfigPtr = SSTATUS_LIST.CopyToUnmanaged(configs);
+		}
+	}
+
+	/// <summary>
 	/// Implements the IRP1210 interface.
 	/// Provides a managed interface to the unmanaged RP1210 dynamic link library
 	/// </summary>
@@ -696,13 +768,13 @@ namespace Pelroria.RP1210.Communication
 					// unmanaged memory that must be freed whatever the result.
 					retVal = _mFpIoctlSstatusList(ClientId, 65536u, ref sstatusList,
 						IntPtr.Zero);
-					Marshal.FreeHGlobal(sstatusList.StatusPtr);
 					if (retVal == RP1210Constants.RP1210_SUCCESS)
 					{
-						// The value is taken from lstSStatus, the managed array passed to the
-						// SSTATUS_LIST constructor.
-						canBusLoad = lstSStatus[0].Value;
+						// The adapter wrote the value into the unmanaged list, so it is read back
+						// from there before the list is freed.
+						canBusLoad = Marshal.PtrToStructure<SSTATUS>(sstatusList.StatusPtr).Value;
 					}
+					Marshal.FreeHGlobal(sstatusList.StatusPtr);
 				}
 			}
 			else // Using SOFTRP32
@@ -747,11 +819,11 @@ namespace Pelroria.RP1210.Communication
 					var sstatusList = new SSTATUS_LIST(lstSStatus);
 					retVal = _mFpIoctlSstatusList(ClientId, 65536u, ref sstatusList,
 						IntPtr.Zero);
-					Marshal.FreeHGlobal(sstatusList.StatusPtr);
 					if (retVal == RP1210Constants.RP1210_SUCCESS)
 					{
-						canErrorFrameCount = lstSStatus[0].Value;
+						canErrorFrameCount = Marshal.PtrToStructure<SSTATUS>(sstatusList.StatusPtr).Value;
 					}
+					Marshal.FreeHGlobal(sstatusList.StatusPtr);
 				}
 			}
 			else // Using SOFTRP32
@@ -833,19 +905,17 @@ namespace Pelroria.RP1210.Communication
 				var pOutput = new SBYTE_ARRAY(output.ToList());
 
 				retVal = _mFpIoctlSbyteRefRefArray(ClientId, 5u, ref pInput, ref pOutput);
-				// Both unmanaged buffers are freed before the result is checked; only NumOfBytes
-				// is read afterwards.
 				Marshal.FreeHGlobal(pInput.BytePtr);
-				Marshal.FreeHGlobal(pOutput.BytePtr);
 				if (retVal == RP1210Constants.RP1210_SUCCESS)
 				{
-					// The caller's array is cut down to the byte count that the native side
-					// reported, e.g. a 64-byte buffer with 6 reported bytes becomes a 6-byte
-					// array.
+					// The caller gets the byte count that the native side reported, read from the
+					// unmanaged output before it is freed, e.g. a 64-byte buffer with 6 reported
+					// bytes becomes a 6-byte array.
 					var tempOutput = new byte[pOutput.NumOfBytes];
-					Array.Copy(output, tempOutput, pOutput.NumOfBytes);
+					Marshal.Copy(pOutput.BytePtr, tempOutput, 0, tempOutput.Length);
 					output = tempOutput;
 				}
+				Marshal.FreeHGlobal(pOutput.BytePtr);
 			}
 
 			return retVal;
@@ -876,13 +946,13 @@ namespace Pelroria.RP1210.Communication
 				// Ioctl id 4 here, where Fast Init uses 5; the rest of the handling is the same.
 				retVal = _mFpIoctlSbyteRefRefArray(ClientId, 4u, ref pInput, ref pOutput);
 				Marshal.FreeHGlobal(pInput.BytePtr);
-				Marshal.FreeHGlobal(pOutput.BytePtr);
 				if (retVal == RP1210Constants.RP1210_SUCCESS)
 				{
 					var tempOutput = new byte[pOutput.NumOfBytes];
-					Array.Copy(output, tempOutput, pOutput.NumOfBytes);
+					Marshal.Copy(pOutput.BytePtr, tempOutput, 0, tempOutput.Length);
 					output = tempOutput;
 				}
+				Marshal.FreeHGlobal(pOutput.BytePtr);
 			}
 
 			return retVal;
@@ -1074,15 +1144,15 @@ namespace Pelroria.RP1210.Communication
 					var pOutput = new SBYTE_ARRAY(output.ToList());
 
 					retVal = _mFpIoctlSbyteValRefArray(ClientId, 65538u, IntPtr.Zero, ref pOutput);
-					Marshal.FreeHGlobal(pOutput.BytePtr);
 					if (retVal == RP1210Constants.RP1210_SUCCESS)
 					{
-						// As in the init ioctls, the output is cut down to the byte count that the
-						// native side reported.
+						// As in the init ioctls, the output holds the byte count that the native
+						// side reported, read before the unmanaged copy is freed.
 						var tempOutput = new byte[pOutput.NumOfBytes];
-						Array.Copy(output, tempOutput, pOutput.NumOfBytes);
+						Marshal.Copy(pOutput.BytePtr, tempOutput, 0, tempOutput.Length);
 						output = tempOutput;
 					}
+					Marshal.FreeHGlobal(pOutput.BytePtr);
 				}
 			}
 			else
@@ -1158,7 +1228,7 @@ namespace Pelroria.RP1210.Communication
 		{
 			CheckIfDisposed();
 			var data = Array.Empty<byte>();
-			return SendCommand(RP1210SendCommands.RP1210_SET_ALL_FILTER_STATES_TO_PASS, ref data, (short)data.Length);
+			return SendCommand(RP1210SendCommands.SetAllFilterStatesToPass, ref data, (short)data.Length);
 		}
 
 		/// <summary>
@@ -1169,7 +1239,7 @@ namespace Pelroria.RP1210.Communication
 		{
 			CheckIfDisposed();
 			var data = Array.Empty<byte>();
-			return SendCommand(RP1210SendCommands.RP1210_SET_ALL_FILTERS_STATES_TO_DISCARD, ref data, (short)data.Length);
+			return SendCommand(RP1210SendCommands.SetAllFiltersStatesToDiscard, ref data, (short)data.Length);
 		}
 
 		/// <summary>
@@ -1181,7 +1251,51 @@ namespace Pelroria.RP1210.Communication
 		{
 			CheckIfDisposed();
 			byte[] data = {(byte)echoStatus};
-			return SendCommand(RP1210SendCommands.RP1210_Echo_Transmitted_Messages, ref data, (short)data.Length);
+			return SendCommand(RP1210SendCommands.EchoTransmittedMessages, ref data, (short)data.Length);
+		}
+
+		/// <summary>
+		/// Gets the RP1210 error message for the specified return code.
+		/// </summary>
+		/// <param name="returnCode">The return code.</param>
+		/// <returns>The description, empty when the library gives none.</returns>
+		public string GetErrorText(short returnCode)
+		{
+			GetErrorMsg(returnCode, out var errorText);
+			return errorText;
+		}
+
+		/// <summary>
+		/// Checks the return code of a Connect call.
+		/// </summary>
+		/// <param name="returnCode">The return code.</param>
+		/// <returns><c>true</c> for a client id (0 to 127).</returns>
+		/// <exception cref="RP1210Exception">The return code is an error code.</exception>
+		public bool IsConnectReturnCodeValid(short returnCode)
+		{
+			if (returnCode >= RP1210Constants.RP1210_NO_ERRORS && returnCode < 128)
+			{
+				return true;
+			}
+
+			throw new RP1210Exception(returnCode, $"RP1210 Connect failed. Error: ({returnCode}) {GetErrorText(returnCode)}");
+		}
+
+		/// <summary>
+		/// Checks the return code of a SendCommand call.
+		/// </summary>
+		/// <param name="commandNumber">The command number that was sent.</param>
+		/// <param name="returnCode">The return code.</param>
+		/// <returns><c>true</c> for <see cref="RP1210Constants.RP1210_SUCCESS"/>.</returns>
+		/// <exception cref="RP1210Exception">The return code is an error code.</exception>
+		public bool IsSendCommandReturnCodeValid(short commandNumber, short returnCode)
+		{
+			if (returnCode == RP1210Constants.RP1210_SUCCESS)
+			{
+				return true;
+			}
+
+			throw new RP1210Exception(returnCode, $"RP1210 SendCommand {commandNumber} failed. Error: ({returnCode}) {GetErrorText(returnCode)}");
 		}
 
 		private void PopulateDelegates()

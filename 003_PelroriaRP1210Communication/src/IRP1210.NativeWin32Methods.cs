@@ -26,6 +26,24 @@ namespace Pelroria.RP1210.Communication
 	}
 
 	/// <summary>
+	/// The kernel32 library loading functions.
+	/// </summary>
+	internal static class NativeWin32Methods
+	{
+		[DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+		internal static extern IntPtr LoadLibraryW(string lpFileName);
+
+		[DllImport("kernel32.dll", CharSet = CharSet.Ansi, ExactSpelling = true, SetLastError = true)]
+		internal static extern IntPtr GetProcAddress(IntPtr hModule, string procName);
+
+		[DllImport("kernel32.dll", SetLastError = true)]
+		internal static extern int FreeLibrary(IntPtr hModule);
+
+		[DllImport("kernel32.dll")]
+		internal static extern int GetLastError();
+	}
+
+	/// <summary>
 	/// A helper wrapper class around native calls mostly related to DLL loading
 	/// </summary>
 	/// <seealso cref="System.IDisposable" />

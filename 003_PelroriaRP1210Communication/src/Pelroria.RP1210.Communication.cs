@@ -51,21 +51,32 @@ namespace Pelroria.RP1210.Communication
         short IoctlGetConfig(ref SCONFIG[] input);
         short IoctlEolConfig(ref Byte[] input, ref Byte[] output);
         short IoctlGetPinVoltage(ref PIN_VOLTAGE pinVoltage);
+
+        /// <summary>
+        /// The RP1210 error message for a return code.
+        /// </summary>
+        string GetErrorText(short returnCode);
+        /// <summary>
+        /// True for a client id; otherwise throws an <see cref="RP1210Exception"/> with the error text.
+        /// </summary>
+        bool IsConnectReturnCodeValid(short returnCode);
+        /// <summary>
+        /// True for RP1210_SUCCESS; otherwise throws an <see cref="RP1210Exception"/> with the error text.
+        /// </summary>
+        bool IsSendCommandReturnCodeValid(short commandNumber, short returnCode);
     }
 
     /// <summary>
-    /// Values 0 and 1 are sent as shorts, so the numbers must stay as they are.
+    /// An RP1210 call that returned an error code.
     /// </summary>
-    public enum AppPacketizingStatus : short
+    public class RP1210Exception : Exception
     {
-        NoPacketize = 0,
-        Packetize = 1
-    }
+        public RP1210Exception(short returnCode, string message) : base(message)
+        {
+            ReturnCode = returnCode;
+        }
 
-    public enum BlockStatus : short
-    {
-        NoBlock = 0,
-        Block = 1
+        public short ReturnCode { get; }
     }
 
     public enum J1708Modes : short
