@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Pelroria.RP1210.Communication;
 using Xunit;
 
@@ -8,20 +9,35 @@ using Xunit;
 namespace Pelroria.Tests
 {
     /// <summary>
-    /// RP1210Impl on the RP1210 stand-in (stubs/rp1210.c), loaded through the kernel32 stand-in.
+    /// Gives each test a new adapter stand-in memory (the file PELRORIA_ADAPTER_STATE names).
     /// </summary>
-    public class RP1210Tests : IDisposable
+    public abstract class AdapterTest : IDisposable
     {
         internal const string Vendor = "PLRWIR32";
-        private readonly string _state = Path.GetTempFileName();
+        protected readonly string State = Path.GetTempFileName();
 
-        public RP1210Tests()
+        protected AdapterTest()
         {
-            File.Delete(_state);
-            Environment.SetEnvironmentVariable("PELRORIA_ADAPTER_STATE", _state);
+            File.Delete(State);
+            Environment.SetEnvironmentVariable("PELRORIA_ADAPTER_STATE", State);
         }
 
-        public void Dispose() => File.Delete(_state);
+        /// <summary>
+        /// Sets keys of the adapter's memory, as its file holds them ("key=value" lines).
+        /// </summary>
+        protected void SetAdapterState(params string[] lines) => File.WriteAllLines(State, lines);
+
+        protected string AdapterState(string key) =>
+            File.ReadAllLines(State).Single(line => line.StartsWith(key + "=")).Substring(key.Length + 1);
+
+        public virtual void Dispose() => File.Delete(State);
+    }
+
+    /// <summary>
+    /// RP1210Impl on the RP1210 stand-in (stubs/rp1210.c), loaded through the kernel32 stand-in.
+    /// </summary>
+    public class RP1210Tests : AdapterTest
+    {
 
         private static RP1210Impl Connected(string vendor = Vendor)
         {

@@ -345,11 +345,11 @@ namespace Pelroria
                 // failure in this block skips the built-in module without a message.
                 device.GetConfigurationAsync().Wait();
                 device.ReadWirelessModuleMacAddressAndVersionInfo(
-                    name: out string devName,
-                    wifiAddr: out string devAddr,
-                    wifiVersion: out string wifiDriverVersion,
+                    deviceName: out string devName,
+                    wifiMacAddress: out string devAddr,
+                    wifiDriverVersion: out string wifiDriverVersion,
                     wirelessFirmwareVersion: out string wirelessFirmwareVersion,
-                    bluetoothAddr: out string bluetoothAddr,
+                    bluetoothMacAddress: out string bluetoothAddr,
                     bluetoothDriverVersion: out string bluetoothDriverVersion);
 
                 nsiSettings.OEMID = _oemId;

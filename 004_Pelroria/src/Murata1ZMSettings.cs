@@ -72,9 +72,9 @@ namespace Pelroria
         public IPAddress IPAddress { get; set; }
 
         /// <summary>
-        /// The current device mode. Can be Access Point = 2 or Station Mode = 0
+        /// The current device mode. Can be Access Point = 1 or Station Mode = 0
         /// </summary>
-        [Description("The current device mode. Can be Access Point = 2 or Station Mode = 0")]
+        [Description("The current device mode. Can be Access Point = 1 or Station Mode = 0")]
         public DeviceMode DeviceMode { get; set; }
 
         /// <summary>

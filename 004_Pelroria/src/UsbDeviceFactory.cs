@@ -45,7 +45,7 @@ namespace Pelroria
 
                     // The module-type query returns a single byte.
                     var buffer = new byte[1];
-                    returnCode = rp1210.SendCommand(RP1210SendCommands.WLAN_Get_Module_Type, ref buffer, Convert.ToInt16(buffer.Length));
+                    returnCode = rp1210.SendCommand(RP1210SendCommands.GetWlanModuleType, ref buffer, Convert.ToInt16(buffer.Length));
 
                     if (returnCode != 0)
                     {
