@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Installs what is missing, builds the stand-ins (stubs/) and the solution, and runs every test
-# under Mono (forms under Xvfb).
+# under Mono (forms under Xvfb) inside the project's own network namespace (scripts/netns.sh).
 set -euo pipefail
 cd "$(dirname "$0")/.."
 need=""
@@ -13,5 +13,7 @@ if [ -n "$need" ]; then
 fi
 make -s -C stubs
 dotnet build Pelroria.slnx -nologo -v q
-export LD_LIBRARY_PATH="$PWD/stubs/build${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
-xvfb-run -a dotnet test Pelroria.slnx --no-build -nologo
+bash scripts/netns.sh
+trap '{ ip netns pids pelroria-adapters || true; } | xargs -r kill' EXIT
+export LD_LIBRARY_PATH="$PWD/stubs/build${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" DOTNET_CLI_TELEMETRY_OPTOUT=1
+ip netns exec pelroria-search xvfb-run -a dotnet test Pelroria.slnx --no-build -nologo

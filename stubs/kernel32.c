@@ -197,3 +197,9 @@ int WritePrivateProfileString(const char *app, const char *key, const char *valu
     ini_free(&ini);
     return f != NULL;
 }
+
+/* The handles that the other stand-ins give out (the Bluetooth radio) are tokens. */
+int CloseHandle(void *handle)
+{
+    return handle != NULL;
+}

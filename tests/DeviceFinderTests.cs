@@ -1,0 +1,99 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+using Pelroria.Windows.Forms;
+using Xunit;
+
+namespace Pelroria.Tests
+{
+    /// <summary>
+    /// DeviceFinder inside the project's network namespace (scripts/netns.sh), where the network
+    /// adapter stand-in answers with stubs/network-adapters.txt, on the Bluetooth and RP1210 stand-ins.
+    /// </summary>
+    public class DeviceFinderTests : AdapterTest
+    {
+        private readonly string _bluetoothDevices = Path.GetTempFileName();
+        private readonly string _pairings = Path.GetTempFileName();
+        private readonly string _favorites = Path.GetTempFileName();
+
+        public DeviceFinderTests()
+        {
+            // Searching broadcasts: never outside the search namespace, where the host is 10.77.0.1.
+            Assert.Contains(IPAddress.Parse("10.77.0.1"), Dns.GetHostEntry(Dns.GetHostName()).AddressList);
+            File.WriteAllLines(_bluetoothDevices, new[] { "001A2B3C4D01 PLR-BT-1", "001A2B3C4D02 Headset" });
+            Environment.SetEnvironmentVariable("PELRORIA_BT_DEVICES", _bluetoothDevices);
+            Environment.SetEnvironmentVariable("PELRORIA_BT_PAIRINGS", _pairings);
+        }
+
+        public override void Dispose()
+        {
+            base.Dispose();
+            File.Delete(_bluetoothDevices);
+            File.Delete(_pairings);
+            File.Delete(_favorites);
+        }
+
+        internal static List<IWiFiSettings> Search(DeviceFinder finder)
+        {
+            var found = new List<IWiFiSettings>();
+            var completions = 0;
+            finder.DeviceFound += settings => found.Add(settings);
+            finder.FindComplete += _ => completions++;
+            finder.FindDevices();
+            for (var waited = 0; completions == 0 && waited < 60000; waited += 100)
+            {
+                System.Windows.Forms.Application.DoEvents();
+                Thread.Sleep(100);
+            }
+
+            Thread.Sleep(300);
+            Assert.Equal(1, completions);
+            return found;
+        }
+
+        [Theory]
+        [InlineData(SecurityType.Disabled)]
+        [InlineData(SecurityType.Bluetooth)]
+        public async Task FindDevicesReportsEachAdapterOnce(SecurityType usbSecurity)
+        {
+            var usb = new Murata1ZMDevice(Vendor, new Murata1ZMSettings());
+            await usb.GetConfigurationAsync();
+            usb.Settings.SecurityType = usbSecurity;
+            await usb.SetConfigurationAsync();
+            var favorites = new FavoritesManager(_favorites);
+            favorites.SaveFavorites(new[] { "10.77.0.6", "10.77.0.2" });
+
+            var finder = new DeviceFinder(7, "PLR", Vendor, favorites);
+            Assert.Throws<ApplicationException>(() => finder.FindDevices());
+            List<IWiFiSettings> found;
+            using (var diagnostics = new FormDiagnostics())
+            {
+                diagnostics.Show();
+                found = Search(finder);
+                System.Windows.Forms.Application.DoEvents();
+                Assert.Contains("Interface information for", diagnostics.Controls[0].Text);
+                Assert.Contains("pel-search", diagnostics.Controls[0].Text);
+                Assert.Contains("Search Finished.", diagnostics.Controls[0].Text);
+            }
+
+            var expected = new Dictionary<string, OnlineStatus>
+            {
+                ["PLR-BT-1"] = OnlineStatus.Bluetooth,
+                ["PLR-NET-A"] = OnlineStatus.Online,
+                ["PLR-FAVORITE"] = OnlineStatus.Online,
+                ["PLR-WRONG-SUBNET"] = OnlineStatus.Unreachable
+            };
+            if (usbSecurity == SecurityType.Disabled)
+            {
+                expected["PLR-000001"] = OnlineStatus.Usb;
+            }
+
+            Assert.Equal(expected.OrderBy(e => e.Key), found.ToDictionary(d => d.DeviceName, d => d.OnlineStatus).OrderBy(e => e.Key));
+            Assert.Equal(IPAddress.Parse("10.77.0.2"), found.Single(d => d.DeviceName == "PLR-NET-A").IPAddress);
+        }
+    }
+}
