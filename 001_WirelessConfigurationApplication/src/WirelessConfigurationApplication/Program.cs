@@ -3,7 +3,7 @@ using System.Collections;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
-using NsiNetLib;
+using Pelroria;
 using System.Reflection;
 
 namespace WirelessConfigurationApplication
