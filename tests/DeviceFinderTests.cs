@@ -17,8 +17,6 @@ namespace Pelroria.Tests
     public class DeviceFinderTests : AdapterTest
     {
         private readonly string _bluetoothDevices = Path.GetTempFileName();
-        private readonly string _pairings = Path.GetTempFileName();
-        private readonly string _favorites = Path.GetTempFileName();
 
         public DeviceFinderTests()
         {
@@ -26,15 +24,12 @@ namespace Pelroria.Tests
             Assert.Contains(IPAddress.Parse("10.77.0.1"), Dns.GetHostEntry(Dns.GetHostName()).AddressList);
             File.WriteAllLines(_bluetoothDevices, new[] { "001A2B3C4D01 PLR-BT-1", "001A2B3C4D02 Headset" });
             Environment.SetEnvironmentVariable("PELRORIA_BT_DEVICES", _bluetoothDevices);
-            Environment.SetEnvironmentVariable("PELRORIA_BT_PAIRINGS", _pairings);
         }
 
         public override void Dispose()
         {
             base.Dispose();
             File.Delete(_bluetoothDevices);
-            File.Delete(_pairings);
-            File.Delete(_favorites);
         }
 
         internal static List<IWiFiSettings> Search(DeviceFinder finder)
@@ -64,7 +59,7 @@ namespace Pelroria.Tests
             await usb.GetConfigurationAsync();
             usb.Settings.SecurityType = usbSecurity;
             await usb.SetConfigurationAsync();
-            var favorites = new FavoritesManager(_favorites);
+            var favorites = new FavoritesManager(Favorites);
             favorites.SaveFavorites(new[] { "10.77.0.6", "10.77.0.2" });
 
             var finder = new DeviceFinder(7, "PLR", Vendor, favorites);

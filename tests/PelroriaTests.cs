@@ -87,15 +87,15 @@ namespace Pelroria.Tests
         [Fact]
         public void FavoritesAreSavedAndLoaded()
         {
-            var manager = new FavoritesManager(State);
+            var manager = new FavoritesManager(Favorites);
             Assert.Empty(manager.LoadFavorites());
-            File.WriteAllText(State, "[Other]\r\nIpAddresses=10.0.0.1\r\n");
+            File.WriteAllText(Favorites, "[Other]\r\nIpAddresses=10.0.0.1\r\n");
             Assert.Empty(manager.LoadFavorites());
 
             Assert.True(manager.SaveFavorites(new[] { "10.0.0.5", "10.0.0.6" }));
             Assert.Equal(new[] { "10.0.0.5", "10.0.0.6" }, manager.LoadFavorites());
-            Assert.Contains("[Favorites]\r\nIpAddresses=10.0.0.5,10.0.0.6", File.ReadAllText(State));
-            Assert.Contains("[Other]", File.ReadAllText(State));
+            Assert.Contains("[Favorites]\r\nIpAddresses=10.0.0.5,10.0.0.6", File.ReadAllText(Favorites));
+            Assert.Contains("[Other]", File.ReadAllText(Favorites));
         }
 
         [Fact]

@@ -15,11 +15,16 @@ namespace Pelroria.Tests
     {
         internal const string Vendor = "PLRWIR32";
         protected readonly string State = Path.GetTempFileName();
+        protected readonly string Favorites = Path.GetTempFileName();
+        protected readonly string Pairings = Path.GetTempFileName();
 
         protected AdapterTest()
         {
             File.Delete(State);
+            File.Delete(Favorites);
             Environment.SetEnvironmentVariable("PELRORIA_ADAPTER_STATE", State);
+            Environment.SetEnvironmentVariable("PELRORIA_BT_PAIRINGS", Pairings);
+            Environment.SetEnvironmentVariable("PELRORIA_BT_DEVICES", null);
         }
 
         /// <summary>
@@ -30,7 +35,12 @@ namespace Pelroria.Tests
         protected string AdapterState(string key) =>
             File.ReadAllLines(State).Single(line => line.StartsWith(key + "=")).Substring(key.Length + 1);
 
-        public virtual void Dispose() => File.Delete(State);
+        public virtual void Dispose()
+        {
+            File.Delete(State);
+            File.Delete(Favorites);
+            File.Delete(Pairings);
+        }
     }
 
     /// <summary>
@@ -130,7 +140,7 @@ namespace Pelroria.Tests
                 Assert.Equal(128, rp1210.ReadSerialNumber(out _));
                 rp1210.Connect(1, "J1939");
                 Assert.Equal(0, rp1210.ReadSerialNumber(out var serial));
-                Assert.Equal("PLR020000000001", serial.TrimEnd('\0'));
+                Assert.Equal("PLR020000000001", serial);
                 rp1210.ReadVersion(out var dllMajor, out var dllMinor, out var apiMajor, out var apiMinor);
                 Assert.Equal("1.0 3.0", $"{dllMajor}.{dllMinor} {apiMajor}.{apiMinor}");
                 Assert.Equal(0, rp1210.ReadDetailedVersion(out var api, out var dll, out _));

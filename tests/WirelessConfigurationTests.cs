@@ -19,19 +19,14 @@ namespace Pelroria.Tests
     /// </summary>
     public class WirelessConfigurationTests : AdapterTest
     {
-        private readonly string _favorites = Path.GetTempFileName();
         private readonly string _networkSettings = Path.GetTempFileName();
-        private readonly string _pairings = Path.GetTempFileName();
         private readonly List<System.Windows.Forms.Timer> _timers = new List<System.Windows.Forms.Timer>();
 
         public WirelessConfigurationTests()
         {
-            File.Delete(_favorites);
             File.Delete(_networkSettings);
-            Settings.Default["FavoritesFile"] = _favorites;
+            Settings.Default["FavoritesFile"] = Favorites;
             Settings.Default["NetworkSettingsFile"] = _networkSettings;
-            Environment.SetEnvironmentVariable("PELRORIA_BT_DEVICES", null);
-            Environment.SetEnvironmentVariable("PELRORIA_BT_PAIRINGS", _pairings);
         }
 
         public override void Dispose()
@@ -43,9 +38,7 @@ namespace Pelroria.Tests
                 form.Dispose();
             }
 
-            File.Delete(_favorites);
             File.Delete(_networkSettings);
-            File.Delete(_pairings);
         }
 
         /// <summary>Runs act on the open form with this name or caption once it is shown.</summary>
@@ -154,7 +147,7 @@ namespace Pelroria.Tests
         [Fact]
         public void FavoritesAreAddedOnceRemovedAfterYesAndSaved()
         {
-            new FavoritesManager(_favorites).SaveFavorites(new[] { "10.77.0.6" });
+            new FavoritesManager(Favorites).SaveFavorites(new[] { "10.77.0.6" });
             var form = ShowMainWindow();
             var closed = false;
             WhenShown("FavoritesForm", favorites =>
@@ -173,7 +166,7 @@ namespace Pelroria.Tests
 
                 Assert.Equal(new[] { "10.77.0.6", "10.77.0.9" }, list.Items.Cast<ListViewItem>().Select(i => i.Text));
                 Assert.True(list.Items["10.77.0.6"].Selected);
-                Assert.Equal(new[] { "10.77.0.6", "10.77.0.9" }, new FavoritesManager(_favorites).LoadFavorites());
+                Assert.Equal(new[] { "10.77.0.6", "10.77.0.9" }, new FavoritesManager(Favorites).LoadFavorites());
 
                 list.Items["10.77.0.9"].Selected = true;
                 AnswerMessageBox("Delete Multiple Items", DialogResult.No);
@@ -187,7 +180,7 @@ namespace Pelroria.Tests
             });
             Click(form, "favorites");
             Assert.True(closed);
-            Assert.Empty(new FavoritesManager(_favorites).LoadFavorites());
+            Assert.Empty(new FavoritesManager(Favorites).LoadFavorites());
         }
 
         /// <summary>Configure: the settings shown are changed, and OK saves them to the adapter.</summary>
@@ -260,7 +253,7 @@ namespace Pelroria.Tests
             SetBluetoothMode();
             Assert.StartsWith("Pairing completed successfully!", Pair());
             Assert.Equal("0", AdapterState("pairing"));
-            Assert.Equal("020000000002 PLR-000001", File.ReadAllText(_pairings).Trim());
+            Assert.Equal("020000000002 PLR-000001", File.ReadAllText(Pairings).Trim());
             Assert.Equal("[WirelessMode]\r\nMode=Bluetooth\r\n[Bluetooth]\r\nName=PLR-000001\r\nMacAddress=02:00:00:00:00:02\r\n",
                 File.ReadAllText(_networkSettings));
         }

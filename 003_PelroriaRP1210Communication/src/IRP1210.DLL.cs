@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -76,7 +77,7 @@ namespace Pelroria.RP1210.Communication
 		public uint NumOfBytes;
 		public IntPtr BytePtr;
 
-		public SBYTE_ARRAY(System.Collections.Generic.List<byte> bytes)
+		public SBYTE_ARRAY(List<byte> bytes)
 		{
 			NumOfBytes = (uint)bytes.Count;
 			BytePtr = Marshal.AllocHGlobal(bytes.Count);
