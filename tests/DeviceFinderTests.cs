@@ -53,12 +53,12 @@ namespace Pelroria.Tests
         [Theory]
         [InlineData(SecurityType.Disabled)]
         [InlineData(SecurityType.Bluetooth)]
-        public async Task FindDevicesReportsEachAdapterOnce(SecurityType usbSecurity)
+        public void FindDevicesReportsEachAdapterOnce(SecurityType usbSecurity) => FormsThread.Run(() =>
         {
             var usb = new Murata1ZMDevice(Vendor, new Murata1ZMSettings());
-            await usb.GetConfigurationAsync();
+            Task.Run(usb.GetConfigurationAsync).Wait();
             usb.Settings.SecurityType = usbSecurity;
-            await usb.SetConfigurationAsync();
+            Task.Run(usb.SetConfigurationAsync).Wait();
             var favorites = new FavoritesManager(Favorites);
             favorites.SaveFavorites(new[] { "10.77.0.6", "10.77.0.2" });
 
@@ -89,6 +89,6 @@ namespace Pelroria.Tests
 
             Assert.Equal(expected.OrderBy(e => e.Key), found.ToDictionary(d => d.DeviceName, d => d.OnlineStatus).OrderBy(e => e.Key));
             Assert.Equal(IPAddress.Parse("10.77.0.2"), found.Single(d => d.DeviceName == "PLR-NET-A").IPAddress);
-        }
+        });
     }
 }

@@ -29,7 +29,7 @@ namespace Pelroria.Tests
             Settings.Default["NetworkSettingsFile"] = _networkSettings;
         }
 
-        public override void Dispose()
+        public override void Dispose() => FormsThread.Run(() =>
         {
             base.Dispose();
             _timers.ForEach(timer => timer.Dispose());
@@ -39,7 +39,7 @@ namespace Pelroria.Tests
             }
 
             File.Delete(_networkSettings);
-        }
+        });
 
         /// <summary>Runs act on the open form with this name or caption once it is shown.</summary>
         private void WhenShown(string name, Action<Form> act)
@@ -83,8 +83,6 @@ namespace Pelroria.Tests
 
         private static Form1 ShowMainWindow()
         {
-            // As Application.Run does, so that the forms' async handlers go on on this thread.
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             var form = new Form1();
             form.Show();
             return form;
@@ -114,7 +112,7 @@ namespace Pelroria.Tests
         }
 
         [Fact]
-        public void ErrorReportShowsTitleVersionErrorInnerErrorAndData()
+        public void ErrorReportShowsTitleVersionErrorInnerErrorAndData() => FormsThread.Run(() =>
         {
             var error = new InvalidOperationException("outer failure", new TimeoutException("inner failure"));
             error.Data["Adapter"] = "PLR-000001";
@@ -124,10 +122,10 @@ namespace Pelroria.Tests
             Assert.Contains("outer failure", text());
             Assert.Contains("inner failure", text());
             Assert.Contains("Adapter : PLR-000001", text());
-        }
+        });
 
         [Fact]
-        public void SearchListsTheAdaptersAndDiagnosticsShowsTheLog()
+        public void SearchListsTheAdaptersAndDiagnosticsShowsTheLog() => FormsThread.Run(() =>
         {
             var form = ShowMainWindow();
             Click(form, "diagnostics");
@@ -142,10 +140,10 @@ namespace Pelroria.Tests
             Assert.Equal(3, list.Items.Count);
             Assert.Contains("Interface information for", diagnostics.Controls[0].Text);
             Assert.Contains("Search Finished.", diagnostics.Controls[0].Text);
-        }
+        });
 
         [Fact]
-        public void FavoritesAreAddedOnceRemovedAfterYesAndSaved()
+        public void FavoritesAreAddedOnceRemovedAfterYesAndSaved() => FormsThread.Run(() =>
         {
             new FavoritesManager(Favorites).SaveFavorites(new[] { "10.77.0.6" });
             var form = ShowMainWindow();
@@ -181,7 +179,7 @@ namespace Pelroria.Tests
             Click(form, "favorites");
             Assert.True(closed);
             Assert.Empty(new FavoritesManager(Favorites).LoadFavorites());
-        }
+        });
 
         /// <summary>Configure: the settings shown are changed, and OK saves them to the adapter.</summary>
         private void Configure(Form1 form, Action<Murata1ZMSettings> change)
@@ -207,7 +205,7 @@ namespace Pelroria.Tests
         }
 
         [Fact]
-        public void ConfigureSavesResetsAndMovesIntoPairing()
+        public void ConfigureSavesResetsAndMovesIntoPairing() => FormsThread.Run(() =>
         {
             var form = ShowMainWindow();
             Configure(form, settings => settings.SSID = "Garage");
@@ -226,11 +224,10 @@ namespace Pelroria.Tests
             PumpUntil(() => prompt != null);
             Assert.Equal("Settings saved successfully!", prompt);
             Assert.Equal(SecurityType.Bluetooth, AdapterSettings().SecurityType);
-        }
+        });
 
         private string Pair()
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             var dialog = new BluetoothPairingDialog(Vendor, false, _networkSettings);
             dialog.Show();
             var success = AnswerMessageBox("Success");
@@ -248,7 +245,7 @@ namespace Pelroria.Tests
         }
 
         [Fact]
-        public void PairingWritesTheNetworkSettingsFile()
+        public void PairingWritesTheNetworkSettingsFile() => FormsThread.Run(() =>
         {
             SetBluetoothMode();
             Assert.StartsWith("Pairing completed successfully!", Pair());
@@ -256,10 +253,10 @@ namespace Pelroria.Tests
             Assert.Equal("020000000002 PLR-000001", File.ReadAllText(Pairings).Trim());
             Assert.Equal("[WirelessMode]\r\nMode=Bluetooth\r\n[Bluetooth]\r\nName=PLR-000001\r\nMacAddress=02:00:00:00:00:02\r\n",
                 File.ReadAllText(_networkSettings));
-        }
+        });
 
         [Fact]
-        public void PairingRefusesAnAdapterNotInBluetoothModeOrNeverSeen()
+        public void PairingRefusesAnAdapterNotInBluetoothModeOrNeverSeen() => FormsThread.Run(() =>
         {
             Assert.StartsWith("The adapter is not configured for Bluetooth.", Pair());
 
@@ -267,6 +264,6 @@ namespace Pelroria.Tests
             File.AppendAllText(State, "bt_mac=000000000000\n");
             Assert.Equal("Failed to pair the adapter.", Pair());
             Assert.False(File.Exists(_networkSettings));
-        }
+        });
     }
 }
