@@ -16,4 +16,4 @@ dotnet build Pelroria.slnx -nologo -v q
 bash scripts/netns.sh
 trap '{ ip netns pids pelroria-adapters || true; } | xargs -r kill' EXIT
 export LD_LIBRARY_PATH="$PWD/stubs/build${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" DOTNET_CLI_TELEMETRY_OPTOUT=1
-ip netns exec pelroria-search xvfb-run -a dotnet test Pelroria.slnx --no-build -nologo
+ip netns exec pelroria-search timeout 1200 xvfb-run -a dotnet test Pelroria.slnx --no-build -nologo
