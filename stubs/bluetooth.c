@@ -32,7 +32,7 @@ typedef struct {
     void *radio;
 } BLUETOOTH_DEVICE_SEARCH_PARAMS;
 
-typedef struct { uint64_t address; char name[248]; } device;
+typedef struct { uint64_t address; char name[248]; int remembered; } device;
 typedef struct { device found[MAX_DEVICES]; int count, next; } device_find;
 
 static int radio_token;
@@ -58,6 +58,7 @@ static int read_devices(const char *path, device *out, int max)
             continue;
         *space = 0;
         out[n].address = strtoull(line, NULL, 16);
+        out[n].remembered = 0;
         snprintf(out[n].name, sizeof(out[n].name), "%s", space + 1);
         n++;
     }
@@ -81,6 +82,7 @@ static int pairing_adapter(device *out)
     char line[8192];
     int pairing = 0;
     out->address = 0;
+    out->remembered = 0;
     out->name[0] = 0;
     FILE *f = fopen(env_or("PELRORIA_ADAPTER_STATE", "rp1210-adapter.state"), "r");
     if (!f)
@@ -134,11 +136,11 @@ int BluetoothFindNextRadio(void *find, void **radio)
 
 int BluetoothFindRadioClose(void *find) { return find == &radio_find_token; }
 
-static void fill_info(BLUETOOTH_DEVICE_INFO *info, device *d, int remembered)
+static void fill_info(BLUETOOTH_DEVICE_INFO *info, device *d)
 {
     memset(&info->address, 0, sizeof(*info) - sizeof(info->size));
     info->address = d->address;
-    info->remembered = info->authenticated = remembered;
+    info->remembered = info->authenticated = d->remembered;
     for (int i = 0; i < 247 && d->name[i]; i++)
         info->name[i] = (unsigned char)d->name[i];
 }
@@ -151,6 +153,8 @@ void *BluetoothFindFirstDevice(const BLUETOOTH_DEVICE_SEARCH_PARAMS *params, BLU
     int n_range = in_range(range, MAX_DEVICES);
     int n_paired = read_devices(env_or("PELRORIA_BT_PAIRINGS", "bluetooth-pairings.state"), paired, MAX_DEVICES);
     device_find *find = calloc(1, sizeof(device_find));
+    for (int i = 0; i < n_paired; i++)
+        paired[i].remembered = 1;
     if (params->return_remembered || params->return_authenticated)
         for (int i = 0; i < n_paired; i++)
             find->found[find->count++] = paired[i];
@@ -168,12 +172,9 @@ void *BluetoothFindFirstDevice(const BLUETOOTH_DEVICE_SEARCH_PARAMS *params, BLU
 int BluetoothFindNextDevice(void *handle, BLUETOOTH_DEVICE_INFO *info)
 {
     device_find *find = handle;
-    device paired[MAX_DEVICES];
     if (find->next >= find->count)
         return 0;
-    device *d = &find->found[find->next++];
-    int n_paired = read_devices(env_or("PELRORIA_BT_PAIRINGS", "bluetooth-pairings.state"), paired, MAX_DEVICES);
-    fill_info(info, d, find_device(paired, n_paired, d->address) >= 0);
+    fill_info(info, &find->found[find->next++]);
     return 1;
 }
 

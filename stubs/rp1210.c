@@ -255,8 +255,9 @@ short RP1210_SendMessage(short id, const uint8_t *message, short size, short not
     stats.bits += 47 + 8 * (size > 8 ? 8 : size);
     if (!acknowledged)
         stats.error_frames++;
-    if (load_percent() > stats.peak)
-        stats.peak = load_percent();
+    double load = load_percent();
+    if (load > stats.peak)
+        stats.peak = load;
     return NO_ERRORS;
 }
 

@@ -53,13 +53,11 @@ namespace WirelessConfigurationApplication
 			return button;
 		}
 
-		private static string FullPath(string file) => Path.GetFullPath(file);
-
 		private void SearchClick(object sender, EventArgs e)
 		{
 			var settings = Settings.Default;
 			var finder = new DeviceFinder(settings.OemId, settings.BluetoothNamePrefix, settings.RP1210VendorId,
-				new FavoritesManager(FullPath(settings.FavoritesFile)));
+				new FavoritesManager(Path.GetFullPath(settings.FavoritesFile)));
 			// The finder raises its events on its own thread.
 			finder.DeviceFound += device => BeginInvoke((MethodInvoker)(() => deviceListView.AddDevice(device)));
 			finder.FindComplete += _ => BeginInvoke((MethodInvoker)(() => searchButton.Enabled = true));
@@ -87,7 +85,7 @@ namespace WirelessConfigurationApplication
 				Cursor = Cursors.Default;
 				if (!murataDevice.Settings.ResetToDefaultSettings && murataDevice.Settings.SecurityType == SecurityType.Bluetooth)
 				{
-					using (var dialog = new BluetoothPairingDialog(settings.RP1210VendorId, true, FullPath(settings.NetworkSettingsFile)))
+					using (var dialog = new BluetoothPairingDialog(settings.RP1210VendorId, true, Path.GetFullPath(settings.NetworkSettingsFile)))
 					{
 						dialog.ShowDialog(this);
 					}
@@ -126,7 +124,7 @@ namespace WirelessConfigurationApplication
 		private void PairClick(object sender, EventArgs e)
 		{
 			var settings = Settings.Default;
-			using (var dialog = new BluetoothPairingDialog(settings.RP1210VendorId, false, FullPath(settings.NetworkSettingsFile)))
+			using (var dialog = new BluetoothPairingDialog(settings.RP1210VendorId, false, Path.GetFullPath(settings.NetworkSettingsFile)))
 			{
 				dialog.ShowDialog(this);
 			}
@@ -134,7 +132,7 @@ namespace WirelessConfigurationApplication
 
 		private void FavoritesClick(object sender, EventArgs e)
 		{
-			using (var dialog = new FavoritesForm(new FavoritesManager(FullPath(Settings.Default.FavoritesFile))))
+			using (var dialog = new FavoritesForm(new FavoritesManager(Path.GetFullPath(Settings.Default.FavoritesFile))))
 			{
 				dialog.ShowDialog(this);
 			}
