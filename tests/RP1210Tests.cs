@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using Pelroria.RP1210.Communication;
@@ -76,11 +77,7 @@ namespace Pelroria.Tests
         [Fact]
         public void ConnectErrorsLeaveItUnconnected()
         {
-            using (var unknown = new RP1210Impl("NOSUCHVENDOR"))
-            {
-                Assert.Equal(128, unknown.Connect(1, "J1939"));
-                Assert.False(unknown.IsConnected);
-            }
+            Assert.Equal(126, Assert.Throws<Win32Exception>(() => new RP1210Impl("NOSUCHVENDOR")).NativeErrorCode);
             using (var rp1210 = new RP1210Impl(Vendor))
             {
                 Assert.Equal((short)RP1210ErrorCodes.InvalidDevice, rp1210.Connect(7, "J1939"));

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Microsoft.Win32.SafeHandles;
@@ -92,8 +93,9 @@ namespace Pelroria.RP1210.Communication
 			_handle = new SafeDllHandle(ptrHandle, true);
 			if (_handle.IsInvalid)
 			{
-				// GetLastError must be read before any other Win32 call can overwrite it.
-				Marshal.ThrowExceptionForHR(NativeWin32Methods.GetLastError());
+				// GetLastError must be read before any other Win32 call can overwrite it. It gives a
+				// Win32 error code, not an HRESULT, so it is thrown as a Win32Exception.
+				throw new Win32Exception(NativeWin32Methods.GetLastError());
 			}
 		}
 
