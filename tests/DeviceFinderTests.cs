@@ -32,16 +32,23 @@ namespace Pelroria.Tests
             File.Delete(_bluetoothDevices);
         }
 
-        internal static List<IWiFiSettings> Search(DeviceFinder finder)
+        internal static List<IWiFiSettings> Search(DeviceFinder finder, FormDiagnostics diagnostics)
         {
             var found = new List<IWiFiSettings>();
             var completions = 0;
+            var searchedAgain = false;
             finder.DeviceFound += settings => found.Add(settings);
             finder.FindComplete += _ => completions++;
             finder.FindDevices();
             for (var waited = 0; completions == 0 && waited < 60000; waited += 100)
             {
                 System.Windows.Forms.Application.DoEvents();
+                if (!searchedAgain && diagnostics.Controls[0].Text.Contains("Searching interface"))
+                {
+                    // A second call while the search walks the interfaces is answered by that search.
+                    finder.FindDevices();
+                    searchedAgain = true;
+                }
                 Thread.Sleep(100);
             }
 
@@ -68,11 +75,12 @@ namespace Pelroria.Tests
             using (var diagnostics = new FormDiagnostics())
             {
                 diagnostics.Show();
-                found = Search(finder);
+                found = Search(finder, diagnostics);
                 System.Windows.Forms.Application.DoEvents();
                 Assert.Contains("Interface information for", diagnostics.Controls[0].Text);
                 Assert.Contains("pel-search", diagnostics.Controls[0].Text);
                 Assert.Contains("Search Finished.", diagnostics.Controls[0].Text);
+                Assert.Single(diagnostics.Controls[0].Text.Split('\n'), line => line.StartsWith("Search Started"));
             }
 
             var expected = new Dictionary<string, OnlineStatus>

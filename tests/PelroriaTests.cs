@@ -126,6 +126,9 @@ namespace Pelroria.Tests
             Assert.Equal("D1", settings.WiFiDriverVersion);
             Assert.Equal(OnlineStatus.Online, settings.OnlineStatus);
             Assert.Equal(IPAddress.Parse("10.9.0.2"), settings.IPAddress);
+
+            settings.Parse(IPAddress.Parse("10.9.0.2"), reply.ToArray().Take(12 + 33 + 2).ToArray());
+            Assert.Null(settings.WiFiDriverVersion);
         }
 
         [Fact]
@@ -139,9 +142,11 @@ namespace Pelroria.Tests
             var stream = new MemoryStream();
             settings.SaveConfiguration(stream);
             var record = stream.ToArray();
+            Assert.True(Task.Run(() => settings.SaveConfiguration(stream)).Wait(10000));
+            Assert.Equal(record, stream.ToArray());
             Assert.Equal(350, record.Length);
             Assert.Equal(new byte[] { 2, 0, 6, 0 }, record.Skip(66).Take(4));
-            Assert.Equal(new byte[] { 1, 6, 0, 192, 168, 7, 1, 1 }, record.Skip(326).Take(8));
+            Assert.Equal(new byte[] { 2, 6, 0, 192, 168, 7, 1, 1 }, record.Skip(326).Take(8));
             Assert.All(record.Take(33), b => Assert.Equal(0, b));
 
             record[326] = 5;

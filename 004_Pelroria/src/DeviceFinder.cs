@@ -203,7 +203,7 @@ namespace Pelroria
 
                             // These will throw an exception (PlatformNotSupportException) if the platform is not supported.
                             // See: http://support.microsoft.com/?scid=kb%3Ben-us%3B322767&x=8&y=15 for more info
-                            if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major >= 5 && Environment.OSVersion.Version.Minor >= 1)
+                            if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version >= new Version(5, 1))
                             {
                                 sb.AppendLine(string.Format("  Receive Only ............................ : {0}", adapter.IsReceiveOnly));
                                 sb.AppendLine(string.Format("  Multicast ............................... : {0}", adapter.SupportsMulticast));
@@ -309,6 +309,13 @@ namespace Pelroria
             if (DeviceFound == null || FindComplete == null)
             {
                 throw new ApplicationException("The DeviceFound and FindComplete events must be assigned.");
+            }
+
+            // A search that is still running is left to finish, and its events answer this call
+            // too; a second thread would rebuild AdapterList while the first walks it.
+            if (_finderThread != null && _finderThread.IsAlive)
+            {
+                return;
             }
 
             // find devices in a separate thread
@@ -447,7 +454,7 @@ namespace Pelroria
                 ++nFound;
                 FireAddDevice(device);
             }
-            WriteDiag(string.Format("  Found: {0} compatible device(s), {1} adapter(s).", nTotalDevices, nFound));
+            WriteDiag(string.Format("  Found: {0} compatible device(s), {1} adapter(s).", nFound, nTotalDevices));
             WriteDiag("Search Finished.");
             WriteDiag(string.Empty.PadLeft(80, '=') + Environment.NewLine);
             FireFindComplete();
@@ -688,7 +695,7 @@ namespace Pelroria
             {
                 throw new Exception("No network interface is available.  At least one network card is required.");
             }
-            Socket udpSocket;
+            Socket udpSocket = null;
             try
             {
                 udpSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
@@ -702,6 +709,7 @@ namespace Pelroria
             }
             catch (Exception )
             {
+                udpSocket?.Close();
                 udpSocket = null;
             }
             return udpSocket;
@@ -716,7 +724,7 @@ namespace Pelroria
             {
                 throw new ArgumentNullException(nameof(ipAddress));
             }
-            Socket tcpSocket;
+            Socket tcpSocket = null;
             try
             {
                 tcpSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -726,6 +734,7 @@ namespace Pelroria
             }
             catch (Exception )
             {
+                tcpSocket?.Close();
                 tcpSocket = null;
             }
             return tcpSocket;

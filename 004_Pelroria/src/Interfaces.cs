@@ -83,7 +83,7 @@ namespace Pelroria
     public enum DeviceMode : byte
     {
         Station = 0,
-        AccessPoint = 1
+        AccessPoint = 2
     }
 
     public enum AccessPointRegion : byte

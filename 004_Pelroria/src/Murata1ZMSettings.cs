@@ -72,9 +72,9 @@ namespace Pelroria
         public IPAddress IPAddress { get; set; }
 
         /// <summary>
-        /// The current device mode. Can be Access Point = 1 or Station Mode = 0
+        /// The current device mode. Can be Access Point = 2 or Station Mode = 0
         /// </summary>
-        [Description("The current device mode. Can be Access Point = 1 or Station Mode = 0")]
+        [Description("The current device mode. Can be Access Point = 2 or Station Mode = 0")]
         public DeviceMode DeviceMode { get; set; }
 
         /// <summary>
@@ -275,8 +275,8 @@ namespace Pelroria
             EncryptionKey = stream.ReadString(256);
 
             var mode = br.ReadByte();
-            // Any mode above 1 falls back to 0 (Station).
-            if (mode > 1)
+            // A mode that DeviceMode does not define falls back to 0 (Station).
+            if (!Enum.IsDefined(typeof(DeviceMode), mode))
             {
                 mode = 0;
             }
@@ -314,6 +314,7 @@ namespace Pelroria
 
             // Zeroes any bytes already in the stream before the fields are written over them from
             // position 0.
+            stream.Seek(0, SeekOrigin.Begin);
             for (int i = 0; i < stream.Length; i++)
             {
                 stream.WriteByte(0);

@@ -14,7 +14,14 @@ namespace Pelroria
             int i;
             for (i = 0; i < count; i++)
             {
-                str[i] = (char)stream.ReadByte();
+                var value = stream.ReadByte();
+                // The stream ended before count bytes were read.
+                if (value == -1)
+                {
+                    break;
+                }
+
+                str[i] = (char)value;
 
                 if (str[i] == 0 && nullIndex == -1)
                 {

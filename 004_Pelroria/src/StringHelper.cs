@@ -32,9 +32,9 @@ namespace Pelroria
         public static byte[] ConvertHexStringToBin(string str)
         {
             var cs = str.ToUpper().ToCharArray();
-            // With an odd number of digits the array is one byte too short for the padded last
-            // digit.
-            var outbin = new byte[cs.Length / 2];
+            // With an odd number of digits the last digit gets a '0' after it, as in
+            // ConvertHexToString, so the array has room for that padded byte.
+            var outbin = new byte[(cs.Length + 1) / 2];
             var pos = 0;
             for (var i = 0; i < cs.Length; i += 2)
             {
@@ -61,7 +61,7 @@ namespace Pelroria
             byte c, d;
             for (var i = 0; i < cs.Length; i++)
             {
-                c = (byte)(cs[i] >> 4);
+                c = (byte)((cs[i] >> 4) & 0x0f);
                 d = (byte)(cs[i] & 0x0f);
 
                 a = (char)((c < 10) ? c + '0' : c + '7');
