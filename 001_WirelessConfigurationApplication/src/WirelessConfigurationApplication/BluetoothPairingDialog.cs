@@ -238,8 +238,6 @@ namespace WirelessConfigurationApplication
 					
 					destinationSettings = murataDevice.Settings;
 				}
-
-				attachedDevice = null;
 			}
 			catch (Exception ex)
 			{

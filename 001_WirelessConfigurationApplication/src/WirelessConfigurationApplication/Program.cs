@@ -20,7 +20,7 @@ namespace WirelessConfigurationApplication
             {
                 // Catches errors thrown outside the try below, such as on other threads, and
                 // reports them through the same dialog.
-                AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(NsiExceptionHandler);
+                AppDomain.CurrentDomain.UnhandledException += NsiExceptionHandler;
             }
             catch (Exception ex)
             {
@@ -63,7 +63,7 @@ namespace WirelessConfigurationApplication
 
         private static void NsiExceptionHandler(object sender, UnhandledExceptionEventArgs args)
         {
-            ShowException(((Exception)args.ExceptionObject));
+            ShowException((Exception)args.ExceptionObject);
         }
 
         internal static void ShowException(Exception e)
