@@ -164,7 +164,7 @@ namespace Pelroria.RP1210.Communication
 		/// <summary>
 		/// A 32-bit Windows specific helper wrapper class around the native calls
 		/// </summary>
-		private UnmanagedDllLoader _mDll = null;
+		private UnmanagedDllLoader _mDll;
 		// Set for the SOFTRP32 vendor library; CAN statistics are then read through its own functions
 		readonly bool _bUseSoftingForCanStatistics;
 		private RP1210ClientConnectDelegate _mFpConnect;
@@ -199,7 +199,7 @@ namespace Pelroria.RP1210.Communication
 
 			// 128 is never a valid client id (valid ids are 0 to 127), so it marks "not connected"
 			// until Connect succeeds.
-			ClientId = 128;
+			ClientId = (short)RP1210ErrorCodes.DllNotInitialized;
 			Vendor = strVendor;
 
 			string strLibraryName = strVendor;
@@ -290,7 +290,7 @@ namespace Pelroria.RP1210.Communication
 		{
 			// Back to the "not connected" marker, so any call made after unloading does not pass a
 			// stale client id to native code.
-			ClientId = 128;
+			ClientId = (short)RP1210ErrorCodes.DllNotInitialized;
 			_mFpConnect = null;
 			_mFpDisconnect = null;
 			_mFpSendMessage = null;
@@ -404,7 +404,7 @@ namespace Pelroria.RP1210.Communication
 
 			// If the library does not export RP1210_ClientConnect, the caller gets 128 back and
 			// IsConnected stays false.
-			short retVal = 128;
+			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
 			ClientId = retVal;
 
 			if (_mFpConnect != null)
@@ -424,7 +424,7 @@ namespace Pelroria.RP1210.Communication
 
 		private short DisconnectImpl()
 		{
-			short retVal = 128;
+			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
 
 			if (_mFpDisconnect != null)
 			{
@@ -468,7 +468,7 @@ namespace Pelroria.RP1210.Communication
 			CheckIfDisposed();
 			// 128 is returned when the function is not exported, the same value used as the "not
 			// connected" client id.
-			short retVal = 128;
+			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
 			if (_mFpSendMessage != null)
 			{
 				retVal = _mFpSendMessage(ClientId, message, messageSize, (short)notifyStatusOnTx, (short)blockOnSend);
@@ -489,7 +489,7 @@ namespace Pelroria.RP1210.Communication
 		public short ReadMessage(ref byte[] message, short bufferSize, BlockStatus blockOnRead)
 		{
 			CheckIfDisposed();
-			short retVal = 128;
+			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
 
 			if (_mFpReadMessage != null)
 			{
@@ -513,13 +513,13 @@ namespace Pelroria.RP1210.Communication
 		public short SendCommand(RP1210SendCommands commandNumber, ref byte[] buffer, short size)
 		{
 			CheckIfDisposed();
-			short retVal = 128;
+			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
 
 			if (_mFpSendCommand != null)
 			{
 				// The enum is narrowed to short; vendor command numbers outside the enum go
 				// through the short overload instead.
-				retVal = (_mFpSendCommand((short)commandNumber, ClientId, buffer, size));
+				retVal = _mFpSendCommand((short)commandNumber, ClientId, buffer, size);
 			}
 
 			return retVal;
@@ -542,11 +542,11 @@ namespace Pelroria.RP1210.Communication
 		public short SendCommand(short commandNumber, ref byte[] buffer, short size)
 		{
 			CheckIfDisposed();
-			short retVal = 128;
+			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
 
 			if (_mFpSendCommand != null)
 			{
-				retVal = (_mFpSendCommand(commandNumber, ClientId, buffer, size));
+				retVal = _mFpSendCommand(commandNumber, ClientId, buffer, size);
 			}
 
 			return retVal;
@@ -563,19 +563,19 @@ namespace Pelroria.RP1210.Communication
 		{
 			CheckIfDisposed();
 			serialNumberString = string.Empty;
-			short retVal = 128;
+			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
 
 			// Unlike the other reads, this one checks the connection first and returns 128 without
 			// calling native code.
 			if (!IsConnected)
 			{
-				return 128;
+				return (short)RP1210ErrorCodes.DllNotInitialized;
 			}
 
 			// 143 is returned when the library lacks RP1210_ReadSerialNumber.
 			if (_mFpReadSerialNumber == null)
 			{
-				return 143;
+				return (short)RP1210ErrorCodes.CommandNotSupported;
 			}
 
 			// The native side writes into a 17-character buffer, filled with NULs so that nothing
@@ -642,7 +642,7 @@ namespace Pelroria.RP1210.Communication
 			out string fpchFirmwareVersionInfo)
 		{
 			CheckIfDisposed();
-			short retVal = 128;
+			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
 			fpchApiVersionInfo = string.Empty;
 			fpchDllVersionInfo = string.Empty;
 			fpchFirmwareVersionInfo = string.Empty;
@@ -675,7 +675,7 @@ namespace Pelroria.RP1210.Communication
 		public short GetErrorMsg(short errorCode, out string fpchDescription)
 		{
 			CheckIfDisposed();
-			short retVal = 128;
+			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
 			fpchDescription = string.Empty;
 			if (_mFpGetErrorMsg == null)
 			{
@@ -705,7 +705,7 @@ namespace Pelroria.RP1210.Communication
 		public short GetLastErrorMsg(short errorCode, ref int subErrorCode, out string fpchDescription)
 		{
 			CheckIfDisposed();
-			short retVal = 128;
+			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
 			fpchDescription = string.Empty;
 			if (_mFpGetLastErrorMsg == null)
 			{
@@ -733,7 +733,7 @@ namespace Pelroria.RP1210.Communication
 		public short GetHardwareStatus(ref byte[] buffer, short bufferSize, BlockStatus blockOnRequest)
 		{
 			CheckIfDisposed();
-			short retVal = 128;
+			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
 
 			if (_mFpGetHardwareStatus != null)
 			{
@@ -751,7 +751,7 @@ namespace Pelroria.RP1210.Communication
 		public short GetCANBusLoad(ref uint canBusLoad)
 		{
 			CheckIfDisposed();
-			short retVal = 128;
+			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
 
 			// Non-SOFTRP32 libraries are queried through RP1210_Ioctl with a one-entry status list
 			// for parameter 80; the SOFTRP32 path uses its own statistics function instead.
@@ -767,7 +767,7 @@ namespace Pelroria.RP1210.Communication
 					var sstatusList = new SSTATUS_LIST(lstSStatus);
 					// Ioctl id 65536 reads the listed status parameters. The SSTATUS_LIST holds
 					// unmanaged memory that must be freed whatever the result.
-					retVal = _mFpIoctlSstatusList(ClientId, 65536u, ref sstatusList,
+					retVal = _mFpIoctlSstatusList(ClientId, (uint)RP1210IoctlCommands.GetBusStats, ref sstatusList,
 						IntPtr.Zero);
 					if (retVal == RP1210Constants.RP1210_SUCCESS)
 					{
@@ -805,7 +805,7 @@ namespace Pelroria.RP1210.Communication
 		public short GetCANErrorFrameCount(ref uint canErrorFrameCount)
 		{
 			CheckIfDisposed();
-			short retVal = 128;
+			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
 
 			if (!_bUseSoftingForCanStatistics)
 			{
@@ -818,7 +818,7 @@ namespace Pelroria.RP1210.Communication
 					lstSStatus[0].Value = 0;
 
 					var sstatusList = new SSTATUS_LIST(lstSStatus);
-					retVal = _mFpIoctlSstatusList(ClientId, 65536u, ref sstatusList,
+					retVal = _mFpIoctlSstatusList(ClientId, (uint)RP1210IoctlCommands.GetBusStats, ref sstatusList,
 						IntPtr.Zero);
 					if (retVal == RP1210Constants.RP1210_SUCCESS)
 					{
@@ -850,7 +850,7 @@ namespace Pelroria.RP1210.Communication
 		public short ClearCANBusStats()
 		{
 			CheckIfDisposed();
-			short retVal = 128;
+			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
 
 			if (!_bUseSoftingForCanStatistics)
 			{
@@ -864,7 +864,7 @@ namespace Pelroria.RP1210.Communication
 					lstSStatus[1].Value = 0;
 
 					var sstatusList = new SSTATUS_LIST(lstSStatus);
-					retVal = _mFpIoctlSstatusList(ClientId, 65537u, ref sstatusList,
+					retVal = _mFpIoctlSstatusList(ClientId, (uint)RP1210IoctlCommands.ClearBusStats, ref sstatusList,
 						IntPtr.Zero);
 					Marshal.FreeHGlobal(sstatusList.StatusPtr);
 				}
@@ -896,7 +896,7 @@ namespace Pelroria.RP1210.Communication
 		public short IoctlFastInit(byte[] input, ref byte[] output)
 		{
 			CheckIfDisposed();
-			short retVal = 128;
+			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
 
 			if (_mFpIoctlSbyteRefRefArray != null)
 			{
@@ -905,7 +905,7 @@ namespace Pelroria.RP1210.Communication
 				// native side can return.
 				var pOutput = new SBYTE_ARRAY(output.ToList());
 
-				retVal = _mFpIoctlSbyteRefRefArray(ClientId, 5u, ref pInput, ref pOutput);
+				retVal = _mFpIoctlSbyteRefRefArray(ClientId, (uint)RP1210IoctlCommands.FastInit, ref pInput, ref pOutput);
 				Marshal.FreeHGlobal(pInput.BytePtr);
 				if (retVal == RP1210Constants.RP1210_SUCCESS)
 				{
@@ -937,7 +937,7 @@ namespace Pelroria.RP1210.Communication
 		public short IoctlFiveBaud(byte[] input, ref byte[] output)
 		{
 			CheckIfDisposed();
-			short retVal = 128;
+			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
 
 			if (_mFpIoctlSbyteRefRefArray != null)
 			{
@@ -945,7 +945,7 @@ namespace Pelroria.RP1210.Communication
 				var pOutput = new SBYTE_ARRAY(output.ToList());
 
 				// Ioctl id 4 here, where Fast Init uses 5; the rest of the handling is the same.
-				retVal = _mFpIoctlSbyteRefRefArray(ClientId, 4u, ref pInput, ref pOutput);
+				retVal = _mFpIoctlSbyteRefRefArray(ClientId, (uint)RP1210IoctlCommands.FiveBaudInit, ref pInput, ref pOutput);
 				Marshal.FreeHGlobal(pInput.BytePtr);
 				if (retVal == RP1210Constants.RP1210_SUCCESS)
 				{
@@ -970,7 +970,7 @@ namespace Pelroria.RP1210.Communication
 		public short IoctlKLineOnly(Iso9141KLineOnly option)
 		{
 			CheckIfDisposed();
-			short retVal = 128;
+			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
 
 			if (_mFpIoctlSbyteRefValArray != null)
 			{
@@ -978,7 +978,7 @@ namespace Pelroria.RP1210.Communication
 				byte[] input = { (byte)option };
 				var pInput = new SBYTE_ARRAY(input.ToList());
 
-				retVal = _mFpIoctlSbyteRefValArray(ClientId, 6u, ref pInput, IntPtr.Zero);
+				retVal = _mFpIoctlSbyteRefValArray(ClientId, (uint)RP1210IoctlCommands.ISO9141KLineOnly, ref pInput, IntPtr.Zero);
 				Marshal.FreeHGlobal(pInput.BytePtr);
 			}
 
@@ -1003,8 +1003,7 @@ namespace Pelroria.RP1210.Communication
 			CheckIfDisposed();
 			// Wraps the one entry in an array so that the list overload handles all marshalling
 			// and freeing.
-			var config = new[] { input };
-			return IoctlSetConfig(config);
+			return IoctlSetConfig(new[] { input });
 		}
 
 		/// <summary>
@@ -1028,7 +1027,7 @@ namespace Pelroria.RP1210.Communication
 		public short IoctlSetConfig(SCONFIG[] input)
 		{
 			CheckIfDisposed();
-			short retVal = 128;
+			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
 
 			if (_mFpIoctlSconfigList != null)
 			{
@@ -1036,7 +1035,7 @@ namespace Pelroria.RP1210.Communication
 
 				// Ioctl id 2 sets the listed parameters; the unmanaged copy of the list is freed
 				// afterwards.
-				retVal = _mFpIoctlSconfigList(ClientId, 2u, ref pInput, IntPtr.Zero);
+				retVal = _mFpIoctlSconfigList(ClientId, (uint)RP1210IoctlCommands.SetConfig, ref pInput, IntPtr.Zero);
 				Marshal.FreeHGlobal(pInput.ConfigPtr);
 			}
 
@@ -1093,7 +1092,7 @@ namespace Pelroria.RP1210.Communication
 		public short IoctlGetConfig(ref SCONFIG[] input)
 		{
 			CheckIfDisposed();
-			short retVal = 128;
+			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
 
 			if (_mFpIoctlSconfigList != null)
 			{
@@ -1101,7 +1100,7 @@ namespace Pelroria.RP1210.Communication
 
 				// Ioctl id 1 fills each entry's Value in the unmanaged list. The values must be
 				// read back before ConfigPtr is freed.
-				retVal = _mFpIoctlSconfigList(ClientId, 1u, ref pInput, IntPtr.Zero);
+				retVal = _mFpIoctlSconfigList(ClientId, (uint)RP1210IoctlCommands.GetConfig, ref pInput, IntPtr.Zero);
 				if (retVal == RP1210Constants.RP1210_SUCCESS)
 				{
 					// Entries are laid out one after another, so entry i starts at ConfigPtr plus
@@ -1134,7 +1133,7 @@ namespace Pelroria.RP1210.Communication
 		public short IoctlEolConfig(ref byte[] input, ref byte[] output)
 		{
 			CheckIfDisposed();
-			short retVal = 128;
+			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
 
 			// An empty input means read, a non-empty input with an empty output means write, and
 			// both non-empty gives 144. All three use ioctl id 65538.
@@ -1144,7 +1143,7 @@ namespace Pelroria.RP1210.Communication
 				{
 					var pOutput = new SBYTE_ARRAY(output.ToList());
 
-					retVal = _mFpIoctlSbyteValRefArray(ClientId, 65538u, IntPtr.Zero, ref pOutput);
+					retVal = _mFpIoctlSbyteValRefArray(ClientId, (uint)RP1210IoctlCommands.EOLConfig, IntPtr.Zero, ref pOutput);
 					if (retVal == RP1210Constants.RP1210_SUCCESS)
 					{
 						// As in the init ioctls, the output holds the byte count that the native
@@ -1164,14 +1163,14 @@ namespace Pelroria.RP1210.Communication
 					{
 						var pInput = new SBYTE_ARRAY(input.ToList());
 
-						retVal = _mFpIoctlSbyteRefValArray(ClientId, 65538u, ref pInput,
+						retVal = _mFpIoctlSbyteRefValArray(ClientId, (uint)RP1210IoctlCommands.EOLConfig, ref pInput,
 							IntPtr.Zero);
 						Marshal.FreeHGlobal(pInput.BytePtr);
 					}
 				}
 				else
 				{
-					retVal = 144;
+					retVal = (short)RP1210ErrorCodes.InvalidCommand;
 				}
 			}
 
@@ -1186,13 +1185,13 @@ namespace Pelroria.RP1210.Communication
 		public short IoctlGetPinVoltage(ref PIN_VOLTAGE pinVoltage)
 		{
 			CheckIfDisposed();
-			short retVal = 128;
+			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
 
 			if (_mFpIoctlGetPinVoltage != null)
 			{
 				// The caller's struct is passed by reference as the ioctl input (id 65552), so the
 				// voltages arrive in place.
-				retVal = _mFpIoctlGetPinVoltage(ClientId, 65552u, ref pinVoltage, IntPtr.Zero);
+				retVal = _mFpIoctlGetPinVoltage(ClientId, (uint)RP1210IoctlCommands.GetPinVoltage, ref pinVoltage, IntPtr.Zero);
 			}
 
 			return retVal;
@@ -1303,7 +1302,7 @@ namespace Pelroria.RP1210.Communication
 		{
 			// 148 is set as the client id while the functions are bound; Connect replaces it with
 			// 128 before connecting.
-			ClientId = 148;
+			ClientId = (short)RP1210ErrorCodes.ClientDisconnected;
 
 			// Get the functions.
 			_mFpConnect = _mDll.GetDelegateForFunction<RP1210ClientConnectDelegate>("RP1210_ClientConnect");
