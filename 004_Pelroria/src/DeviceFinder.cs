@@ -49,9 +49,9 @@ namespace Pelroria
             List<NetworkInterface> adapters = new List<NetworkInterface>();
 
             AdapterList.Clear();
-            IPGlobalProperties adapterProperties = IPGlobalProperties.GetIPGlobalProperties();
+            IPGlobalProperties globalProperties = IPGlobalProperties.GetIPGlobalProperties();
             adapters.AddRange(NetworkInterface.GetAllNetworkInterfaces());
-            sb.Append("Interface information for " + adapterProperties.HostName + "." + adapterProperties.DomainName);
+            sb.Append("Interface information for " + globalProperties.HostName + "." + globalProperties.DomainName);
             sb.AppendLine();
             sb.Append(string.Format("  Operating System......................... : {0}", Environment.OSVersion));
             sb.AppendLine();
@@ -61,11 +61,11 @@ namespace Pelroria
             {
                 // Any exception from here on ends the enumeration. Adapters already added stay in
                 // AdapterList, and the partial report is still written.
-                IPHostEntry hostName = Dns.GetHostEntry(adapterProperties.HostName);
+                IPHostEntry hostEntry = Dns.GetHostEntry(globalProperties.HostName);
                 foreach (NetworkInterface adapter in adapters)
                 {
                     AdapterInfo adapterInfo = new AdapterInfo(adapter);
-                    IPInterfaceProperties adapterAdapterProperties = adapter.GetIPProperties();
+                    IPInterfaceProperties ipProperties = adapter.GetIPProperties();
 
                     sb.AppendLine();
                     sb.AppendLine(adapter.Description);
@@ -77,8 +77,8 @@ namespace Pelroria
                     string strPhysicalAddress = "0:0:0:0:0:0";
                     try
                     {
-            // get bytes from address
-                        System.Net.NetworkInformation.PhysicalAddress pa = adapter.GetPhysicalAddress();
+                        // get bytes from address
+                        PhysicalAddress pa = adapter.GetPhysicalAddress();
                         byte[] bytes = pa.GetAddressBytes();
                         if (bytes != null)
                         {
@@ -112,10 +112,10 @@ namespace Pelroria
                         {
                             try
                             {
-                                if (adapterAdapterProperties.UnicastAddresses.Count > 0)
+                                if (ipProperties.UnicastAddresses.Count > 0)
                                 {
                                     string leader = "  IP Address .............................. : ";
-                                    foreach (UnicastIPAddressInformation ip in adapterAdapterProperties.UnicastAddresses)
+                                    foreach (UnicastIPAddressInformation ip in ipProperties.UnicastAddresses)
                                     {
                                         sb.AppendLine(string.Format("{0}{1}", leader, ip.Address));
                                         // Only the first line carries the label. Later lines are
@@ -147,28 +147,28 @@ namespace Pelroria
                                 ipVersions += "IPv6";
                             }
                             sb.AppendLine("  IP Version .............................. : " + ipVersions);
-                            sb.AppendLine("  DNS Suffix .............................. : " + adapterAdapterProperties.DnsSuffix);
+                            sb.AppendLine("  DNS Suffix .............................. : " + ipProperties.DnsSuffix);
                             if (adapter.Supports(NetworkInterfaceComponent.IPv4))
                             {
-                                IPv4InterfaceProperties ipv4 = adapterAdapterProperties.GetIPv4Properties();
+                                IPv4InterfaceProperties ipv4 = ipProperties.GetIPv4Properties();
                                 sb.AppendLine(string.Format("  DHCP Enabled............................. : {0}", ipv4.IsDhcpEnabled));
                                 string leader;
                                 if (ipv4.IsDhcpEnabled)
                                 {
-                                    IPAddressCollection dhcpServers = adapterAdapterProperties.DhcpServerAddresses;
+                                    IPAddressCollection dhcpServers = ipProperties.DhcpServerAddresses;
                                     if (dhcpServers.Count > 0)
                                     {
                                         leader = "  DHCP Servers ............................ : ";
-                                        foreach (IPAddress dns in dhcpServers)
+                                        foreach (IPAddress address in dhcpServers)
                                         {
-                                            sb.AppendLine(string.Format("{0}{1}", leader, dns));
+                                            sb.AppendLine(string.Format("{0}{1}", leader, address));
                                             leader = string.Empty.PadLeft(leader.Length, ' ');
                                         }
                                     }
                                 }
-                                if (adapterAdapterProperties.IsDynamicDnsEnabled)
+                                if (ipProperties.IsDynamicDnsEnabled)
                                 {
-                                    IPAddressCollection dns = adapterAdapterProperties.DnsAddresses;
+                                    IPAddressCollection dns = ipProperties.DnsAddresses;
                                     if (dns.Count > 0)
                                     {
                                         leader = "  DNS Servers ............................. : ";
@@ -183,7 +183,7 @@ namespace Pelroria
 
                                 if (ipv4.UsesWins)
                                 {
-                                    IPAddressCollection wins = adapterAdapterProperties.WinsServersAddresses;
+                                    IPAddressCollection wins = ipProperties.WinsServersAddresses;
                                     if (wins.Count > 0)
                                     {
                                         leader = "  WINS Servers ............................ : ";
@@ -198,8 +198,8 @@ namespace Pelroria
                                     }
                                 }
                             }
-                            sb.AppendLine(string.Format("  DNS Enabled ............................. : {0}", adapterAdapterProperties.IsDnsEnabled));
-                            sb.AppendLine(string.Format("  Dynamically Configured DNS .............. : {0}", adapterAdapterProperties.IsDynamicDnsEnabled));
+                            sb.AppendLine(string.Format("  DNS Enabled ............................. : {0}", ipProperties.IsDnsEnabled));
+                            sb.AppendLine(string.Format("  Dynamically Configured DNS .............. : {0}", ipProperties.IsDynamicDnsEnabled));
 
                             // These will throw an exception (PlatformNotSupportException) if the platform is not supported.
                             // See: http://support.microsoft.com/?scid=kb%3Ben-us%3B322767&x=8&y=15 for more info
@@ -211,10 +211,10 @@ namespace Pelroria
                             if (!String.IsNullOrEmpty(adapterInfo.HardwareAddress))
                             {
                                 // find the proper adapter index
-                                for (int i = 0; i < hostName.AddressList.Length; i++)
+                                for (int i = 0; i < hostEntry.AddressList.Length; i++)
                                 {
-                                    if ((hostName.AddressList[i].AddressFamily == AddressFamily.InterNetwork) &&
-                                        hostName.AddressList[i].Equals(adapterInfo.IPAddress))
+                                    if ((hostEntry.AddressList[i].AddressFamily == AddressFamily.InterNetwork) &&
+                                        hostEntry.AddressList[i].Equals(adapterInfo.IPAddress))
                                     {
                                         adapterInfo.Index = i;
                                         break;
@@ -596,13 +596,13 @@ namespace Pelroria
             {
                 try
                 {
-      // poll to see if there is data to receive
+                    // poll to see if there is data to receive
                     if (!_socket.Poll(poll, SelectMode.SelectRead))
                     {
                         break; // no more NSI devices on this network
                     }
 
-      // we have data
+                    // we have data
                     byte[] receiveBuffer = new byte[8192];
                     EndPoint ep = new IPEndPoint(IPAddress.Any, 0);
                     int receivedBytes = _socket.ReceiveFrom(receiveBuffer, ref ep);
@@ -657,7 +657,7 @@ namespace Pelroria
             IPAddress maskedNic = MaskedAddress(nic.Subnet, nic.IPAddress);
             // masked out portion of the device
             IPAddress maskedAddr = MaskedAddress(nic.Subnet, addr);
-            return (maskedNic.Equals(maskedAddr));
+            return maskedNic.Equals(maskedAddr);
         }
 
         /// <summary>
@@ -749,7 +749,6 @@ namespace Pelroria
             {
                 socket.Shutdown(SocketShutdown.Both);
                 socket.Close();
-                socket = null;
             }
         }
 

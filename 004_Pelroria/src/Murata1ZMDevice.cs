@@ -270,7 +270,7 @@ namespace Pelroria
         {
             try
             {
-                const uint CONFIG_COMMAND = 65539;
+                const uint CONFIG_COMMAND = (uint)RP1210IoctlConfigs.BLUETOOTH_PAIRING_MODE;
                 var sc = new SCONFIG
                 {
                     Parameter = CONFIG_COMMAND,
@@ -297,7 +297,7 @@ namespace Pelroria
         {
             try
             {
-                const uint CONFIG_COMMAND = 65540;
+                const uint CONFIG_COMMAND = (uint)RP1210IoctlConfigs.DEVICE_RESET;
                 const uint CONFIG_VALUE = 0xDEADBEEF;
 
                 var sc = new SCONFIG
@@ -320,8 +320,8 @@ namespace Pelroria
         {
             try
             {
-                const uint CONFIG_COMMAND = 131080;
-                const uint CONFIG_VALUE = 195935983;
+                const uint CONFIG_COMMAND = (uint)RP1210IoctlConfigs.BLUETOOTH_TEST;
+                const uint CONFIG_VALUE = 0x0BADBEEF;
 
                 var sc = new SCONFIG
                 {

@@ -57,7 +57,7 @@ namespace Pelroria
 
             for (; i < strlen && i < count; i++)
             {
-                stream.WriteByte((byte)(str[i]));
+                stream.WriteByte((byte)str[i]);
             }
 
             for (; i < count; i++)

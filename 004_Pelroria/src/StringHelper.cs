@@ -18,8 +18,8 @@ namespace Pelroria
                 var b = (byte)(i == (cs.Length - 1) ? '0' : cs[i + 1]);
                 // Maps 'A'-'F' by subtracting '7' (55), so 'A' (65) becomes 10. Input is
                 // upper-cased first, so lower-case digits work too.
-                a = ((a < 'A') ? (byte)(a - '0') : (byte)(a - '7'));
-                b = ((b < 'A') ? (byte)(b - '0') : (byte)(b - '7'));
+                a = (a < 'A') ? (byte)(a - '0') : (byte)(a - '7');
+                b = (b < 'A') ? (byte)(b - '0') : (byte)(b - '7');
 
                 var c = (char)((a << 4) | b);
 

@@ -57,7 +57,7 @@ namespace Pelroria
                     switch ((WiFiDeviceType)buffer[0])
                     {
                         case WiFiDeviceType.None:
-                            throw new ApplicationException($"Device does not contain a WiFi module.");
+                            throw new ApplicationException("Device does not contain a WiFi module.");
 
                         case WiFiDeviceType.Murata1ZM:
                         // Besides Murata1ZM, the raw values 0xFD and 0xFE are handled by the same
