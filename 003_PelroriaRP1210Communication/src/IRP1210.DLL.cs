@@ -58,13 +58,17 @@ namespace Pelroria.RP1210.Communication
 	}
 
 	/// <summary>
-	/// The RP1210 return codes that this implementation checks, with the values of <see cref="RP1210ErrorCodes"/>.
+	/// The RP1210 return codes that this implementation checks or returns, with the values of <see cref="RP1210ErrorCodes"/>.
 	/// </summary>
 	public static class RP1210Constants
 	{
 		public const short RP1210_NO_ERRORS = (short)RP1210ErrorCodes.NoErrors;
 		public const short RP1210_SUCCESS = (short)RP1210ErrorCodes.NoErrors;
+		public const short ERR_DLL_NOT_INITIALIZED = (short)RP1210ErrorCodes.DllNotInitialized;
 		public const short ERR_CLIENT_ALREADY_CONNECTED = (short)RP1210ErrorCodes.ClientAlreadyConnected;
+		public const short ERR_COMMAND_NOT_SUPPORTED = (short)RP1210ErrorCodes.CommandNotSupported;
+		public const short ERR_INVALID_COMMAND = (short)RP1210ErrorCodes.InvalidCommand;
+		public const short ERR_CLIENT_DISCONNECTED = (short)RP1210ErrorCodes.ClientDisconnected;
 	}
 
 	/// <summary>
@@ -199,7 +203,7 @@ namespace Pelroria.RP1210.Communication
 
 			// 128 is never a valid client id (valid ids are 0 to 127), so it marks "not connected"
 			// until Connect succeeds.
-			ClientId = (short)RP1210ErrorCodes.DllNotInitialized;
+			ClientId = RP1210Constants.ERR_DLL_NOT_INITIALIZED;
 			Vendor = strVendor;
 
 			string strLibraryName = strVendor;
@@ -290,7 +294,7 @@ namespace Pelroria.RP1210.Communication
 		{
 			// Back to the "not connected" marker, so any call made after unloading does not pass a
 			// stale client id to native code.
-			ClientId = (short)RP1210ErrorCodes.DllNotInitialized;
+			ClientId = RP1210Constants.ERR_DLL_NOT_INITIALIZED;
 			_mFpConnect = null;
 			_mFpDisconnect = null;
 			_mFpSendMessage = null;
@@ -404,7 +408,7 @@ namespace Pelroria.RP1210.Communication
 
 			// If the library does not export RP1210_ClientConnect, the caller gets 128 back and
 			// IsConnected stays false.
-			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
+			short retVal = RP1210Constants.ERR_DLL_NOT_INITIALIZED;
 			ClientId = retVal;
 
 			if (_mFpConnect != null)
@@ -424,7 +428,7 @@ namespace Pelroria.RP1210.Communication
 
 		private short DisconnectImpl()
 		{
-			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
+			short retVal = RP1210Constants.ERR_DLL_NOT_INITIALIZED;
 
 			if (_mFpDisconnect != null)
 			{
@@ -468,7 +472,7 @@ namespace Pelroria.RP1210.Communication
 			CheckIfDisposed();
 			// 128 is returned when the function is not exported, the same value used as the "not
 			// connected" client id.
-			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
+			short retVal = RP1210Constants.ERR_DLL_NOT_INITIALIZED;
 			if (_mFpSendMessage != null)
 			{
 				retVal = _mFpSendMessage(ClientId, message, messageSize, (short)notifyStatusOnTx, (short)blockOnSend);
@@ -489,7 +493,7 @@ namespace Pelroria.RP1210.Communication
 		public short ReadMessage(ref byte[] message, short bufferSize, BlockStatus blockOnRead)
 		{
 			CheckIfDisposed();
-			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
+			short retVal = RP1210Constants.ERR_DLL_NOT_INITIALIZED;
 
 			if (_mFpReadMessage != null)
 			{
@@ -513,7 +517,7 @@ namespace Pelroria.RP1210.Communication
 		public short SendCommand(RP1210SendCommands commandNumber, ref byte[] buffer, short size)
 		{
 			CheckIfDisposed();
-			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
+			short retVal = RP1210Constants.ERR_DLL_NOT_INITIALIZED;
 
 			if (_mFpSendCommand != null)
 			{
@@ -542,7 +546,7 @@ namespace Pelroria.RP1210.Communication
 		public short SendCommand(short commandNumber, ref byte[] buffer, short size)
 		{
 			CheckIfDisposed();
-			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
+			short retVal = RP1210Constants.ERR_DLL_NOT_INITIALIZED;
 
 			if (_mFpSendCommand != null)
 			{
@@ -563,19 +567,19 @@ namespace Pelroria.RP1210.Communication
 		{
 			CheckIfDisposed();
 			serialNumberString = string.Empty;
-			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
+			short retVal = RP1210Constants.ERR_DLL_NOT_INITIALIZED;
 
 			// Unlike the other reads, this one checks the connection first and returns 128 without
 			// calling native code.
 			if (!IsConnected)
 			{
-				return (short)RP1210ErrorCodes.DllNotInitialized;
+				return RP1210Constants.ERR_DLL_NOT_INITIALIZED;
 			}
 
 			// 143 is returned when the library lacks RP1210_ReadSerialNumber.
 			if (_mFpReadSerialNumber == null)
 			{
-				return (short)RP1210ErrorCodes.CommandNotSupported;
+				return RP1210Constants.ERR_COMMAND_NOT_SUPPORTED;
 			}
 
 			// The native side writes into a 17-character buffer, filled with NULs so that nothing
@@ -642,7 +646,7 @@ namespace Pelroria.RP1210.Communication
 			out string fpchFirmwareVersionInfo)
 		{
 			CheckIfDisposed();
-			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
+			short retVal = RP1210Constants.ERR_DLL_NOT_INITIALIZED;
 			fpchApiVersionInfo = string.Empty;
 			fpchDllVersionInfo = string.Empty;
 			fpchFirmwareVersionInfo = string.Empty;
@@ -675,7 +679,7 @@ namespace Pelroria.RP1210.Communication
 		public short GetErrorMsg(short errorCode, out string fpchDescription)
 		{
 			CheckIfDisposed();
-			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
+			short retVal = RP1210Constants.ERR_DLL_NOT_INITIALIZED;
 			fpchDescription = string.Empty;
 			if (_mFpGetErrorMsg == null)
 			{
@@ -705,7 +709,7 @@ namespace Pelroria.RP1210.Communication
 		public short GetLastErrorMsg(short errorCode, ref int subErrorCode, out string fpchDescription)
 		{
 			CheckIfDisposed();
-			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
+			short retVal = RP1210Constants.ERR_DLL_NOT_INITIALIZED;
 			fpchDescription = string.Empty;
 			if (_mFpGetLastErrorMsg == null)
 			{
@@ -733,7 +737,7 @@ namespace Pelroria.RP1210.Communication
 		public short GetHardwareStatus(ref byte[] buffer, short bufferSize, BlockStatus blockOnRequest)
 		{
 			CheckIfDisposed();
-			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
+			short retVal = RP1210Constants.ERR_DLL_NOT_INITIALIZED;
 
 			if (_mFpGetHardwareStatus != null)
 			{
@@ -751,7 +755,7 @@ namespace Pelroria.RP1210.Communication
 		public short GetCANBusLoad(ref uint canBusLoad)
 		{
 			CheckIfDisposed();
-			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
+			short retVal = RP1210Constants.ERR_DLL_NOT_INITIALIZED;
 
 			// Non-SOFTRP32 libraries are queried through RP1210_Ioctl with a one-entry status list
 			// for parameter 80; the SOFTRP32 path uses its own statistics function instead.
@@ -805,7 +809,7 @@ namespace Pelroria.RP1210.Communication
 		public short GetCANErrorFrameCount(ref uint canErrorFrameCount)
 		{
 			CheckIfDisposed();
-			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
+			short retVal = RP1210Constants.ERR_DLL_NOT_INITIALIZED;
 
 			if (!_bUseSoftingForCanStatistics)
 			{
@@ -850,7 +854,7 @@ namespace Pelroria.RP1210.Communication
 		public short ClearCANBusStats()
 		{
 			CheckIfDisposed();
-			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
+			short retVal = RP1210Constants.ERR_DLL_NOT_INITIALIZED;
 
 			if (!_bUseSoftingForCanStatistics)
 			{
@@ -896,7 +900,7 @@ namespace Pelroria.RP1210.Communication
 		public short IoctlFastInit(byte[] input, ref byte[] output)
 		{
 			CheckIfDisposed();
-			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
+			short retVal = RP1210Constants.ERR_DLL_NOT_INITIALIZED;
 
 			if (_mFpIoctlSbyteRefRefArray != null)
 			{
@@ -937,7 +941,7 @@ namespace Pelroria.RP1210.Communication
 		public short IoctlFiveBaud(byte[] input, ref byte[] output)
 		{
 			CheckIfDisposed();
-			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
+			short retVal = RP1210Constants.ERR_DLL_NOT_INITIALIZED;
 
 			if (_mFpIoctlSbyteRefRefArray != null)
 			{
@@ -970,7 +974,7 @@ namespace Pelroria.RP1210.Communication
 		public short IoctlKLineOnly(Iso9141KLineOnly option)
 		{
 			CheckIfDisposed();
-			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
+			short retVal = RP1210Constants.ERR_DLL_NOT_INITIALIZED;
 
 			if (_mFpIoctlSbyteRefValArray != null)
 			{
@@ -1027,7 +1031,7 @@ namespace Pelroria.RP1210.Communication
 		public short IoctlSetConfig(SCONFIG[] input)
 		{
 			CheckIfDisposed();
-			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
+			short retVal = RP1210Constants.ERR_DLL_NOT_INITIALIZED;
 
 			if (_mFpIoctlSconfigList != null)
 			{
@@ -1092,7 +1096,7 @@ namespace Pelroria.RP1210.Communication
 		public short IoctlGetConfig(ref SCONFIG[] input)
 		{
 			CheckIfDisposed();
-			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
+			short retVal = RP1210Constants.ERR_DLL_NOT_INITIALIZED;
 
 			if (_mFpIoctlSconfigList != null)
 			{
@@ -1133,7 +1137,7 @@ namespace Pelroria.RP1210.Communication
 		public short IoctlEolConfig(ref byte[] input, ref byte[] output)
 		{
 			CheckIfDisposed();
-			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
+			short retVal = RP1210Constants.ERR_DLL_NOT_INITIALIZED;
 
 			// An empty input means read, a non-empty input with an empty output means write, and
 			// both non-empty gives 144. All three use ioctl id 65538.
@@ -1170,7 +1174,7 @@ namespace Pelroria.RP1210.Communication
 				}
 				else
 				{
-					retVal = (short)RP1210ErrorCodes.InvalidCommand;
+					retVal = RP1210Constants.ERR_INVALID_COMMAND;
 				}
 			}
 
@@ -1185,7 +1189,7 @@ namespace Pelroria.RP1210.Communication
 		public short IoctlGetPinVoltage(ref PIN_VOLTAGE pinVoltage)
 		{
 			CheckIfDisposed();
-			short retVal = (short)RP1210ErrorCodes.DllNotInitialized;
+			short retVal = RP1210Constants.ERR_DLL_NOT_INITIALIZED;
 
 			if (_mFpIoctlGetPinVoltage != null)
 			{
@@ -1302,7 +1306,7 @@ namespace Pelroria.RP1210.Communication
 		{
 			// 148 is set as the client id while the functions are bound; Connect replaces it with
 			// 128 before connecting.
-			ClientId = (short)RP1210ErrorCodes.ClientDisconnected;
+			ClientId = RP1210Constants.ERR_CLIENT_DISCONNECTED;
 
 			// Get the functions.
 			_mFpConnect = _mDll.GetDelegateForFunction<RP1210ClientConnectDelegate>("RP1210_ClientConnect");
